@@ -349,7 +349,7 @@ namespace SendSMTPmail
             if (!body_file.Equals(""))
             {
                 if (!msg.Equals(""))
-                    msg += "\r\n";
+                    msg += "\r\n\r\n";
                 try
                 {
                     msg += System.IO.File.ReadAllText(body_file);
