@@ -10,7 +10,7 @@ namespace SendSMTPmail.Tests
     /// </summary>
     public static class SendSMTPmailRunner
     {
-        public static readonly string Root = FindRoot();
+        static readonly string Root = FindRoot();
 
         public static (int Exit, string Output) Run(params string[] args)
         {

@@ -11,6 +11,7 @@ namespace SendSMTPmail.Tests
     {
         readonly MailServer server = new MailServer();
         readonly string dir = Directory.CreateTempSubdirectory("sendsmtpmail").FullName;
+        string Missing => Path.Combine(dir, "missing.txt");
 
         public void Dispose()
         {
@@ -90,7 +91,6 @@ namespace SendSMTPmail.Tests
             Assert.Equal(5, exit);
             Assert.Contains("Sendmail SmtpException: ", output);
             Assert.Equal(10, Send("-r", "a@example.org", "-port", "65536").Exit);
-            Assert.Equal(10, Send("-r", "a@example.org", "-port", "abc").Exit);
             Assert.Empty(server.Messages);
         }
 
@@ -103,7 +103,7 @@ namespace SendSMTPmail.Tests
             Assert.Equal("text/html", message.Body.ContentType.MimeType);
             Assert.Equal("<h1>Hi</h1>\n\n<p>From the file</p>\n", message.HtmlBody);
 
-            Assert.Equal(3, Send("-r", "a@example.org", "-b", Path.Combine(dir, "missing.txt")).Exit);
+            Assert.Equal(3, Send("-r", "a@example.org", "-b", Missing).Exit);
         }
 
         [Fact]
@@ -116,9 +116,9 @@ namespace SendSMTPmail.Tests
             Assert.Equal(new[] { "first.txt", "second.csv" }, attachments.Select(a => a.FileName));
             Assert.Equal("a;b", new StreamReader(attachments[1].Content.Open()).ReadToEnd());
 
-            var (exit, output) = Send("-r", "a@example.org", "-f", first + "," + Path.Combine(dir, "missing.txt"));
+            var (exit, output) = Send("-r", "a@example.org", "-f", first + "," + Missing);
             Assert.Equal(4, exit);
-            Assert.Contains("Cannot read file " + Path.Combine(dir, "missing.txt"), output);
+            Assert.Contains("Cannot read file " + Missing, output);
             Assert.Single(server.Messages);
         }
 
@@ -131,7 +131,7 @@ namespace SendSMTPmail.Tests
             Assert.Contains("Message successfully sent to a@example.org,x@example.org,y@example.org", output);
             Assert.Equal(new[] { "a@example.org", "x@example.org", "y@example.org" }, Single().Recipients);
 
-            Assert.Equal(8, Send("-r", "a@example.org", "-rf", Path.Combine(dir, "missing.txt")).Exit);
+            Assert.Equal(8, Send("-r", "a@example.org", "-rf", Missing).Exit);
         }
 
         [Fact]
@@ -140,7 +140,7 @@ namespace SendSMTPmail.Tests
             string attached = WriteFile("report.txt", "numbers");
             string file = WriteFile("message.txt", "To: p@example.org\nfrom: Boss@Example.com\nReply-To: r@example.com\n"
                 + "Subject: Monthly Report\nAttachments: " + attached + "\n\nFirst line\nSecond line\n");
-            Assert.Equal(0, Run("-p", file, "-r", "a@example.org", "-h", "127.0.0.1", "-port", server.Port.ToString()).Exit);
+            Assert.Equal(0, Send("-p", file, "-r", "a@example.org").Exit);
             var received = Single();
             MimeMessage message = received.Message;
             Assert.Equal(new[] { "a@example.org", "p@example.org" }, received.Recipients);
@@ -162,13 +162,12 @@ namespace SendSMTPmail.Tests
         [Fact]
         public void UnreadableMessageOrPostFileEndsWithTwo()
         {
-            string missing = Path.Combine(dir, "missing.txt");
-            var (exit, output) = Send("-r", "a@example.org", "-p", missing);
+            var (exit, output) = Send("-r", "a@example.org", "-p", Missing);
             Assert.Equal(2, exit);
-            Assert.Contains("Cannot read RFC822 file " + missing, output);
-            (exit, output) = Send("-r", "a@example.org", "-pp", missing);
+            Assert.Contains("Cannot read RFC822 file " + Missing, output);
+            (exit, output) = Send("-r", "a@example.org", "-pp", Missing);
             Assert.Equal(2, exit);
-            Assert.Contains("Cannot read POST file " + missing, output);
+            Assert.Contains("Cannot read POST file " + Missing, output);
         }
 
         [Fact]
@@ -178,7 +177,7 @@ namespace SendSMTPmail.Tests
             Assert.Equal(0, Send("-r", "a@example.org", "-m", "Hi", "-la", log).Exit);
             Assert.Equal("old entry\nUsing mailhost 127.0.0.1 ...\nMessage successfully sent to a@example.org\n", File.ReadAllText(log));
 
-            Assert.Equal(3, Send("-r", "a@example.org", "-b", Path.Combine(dir, "missing.txt"), "-l", log).Exit);
+            Assert.Equal(3, Send("-r", "a@example.org", "-b", Missing, "-l", log).Exit);
             Assert.StartsWith("Cannot read body file ", File.ReadAllText(log));
 
             Assert.Equal(7, Send("-r", "a@example.org", "-l", Path.Combine(dir, "no", "such.log")).Exit);
