@@ -607,9 +607,10 @@ namespace SendSMTPmail
             start.RedirectStandardOutput = true;
             start.UseShellExecute = false;
             start.CreateNoWindow = true;
-            Process proc = new Process { StartInfo = start };
+            using Process proc = new Process { StartInfo = start };
             proc.Start();
             string outputDt = proc.StandardOutput.ReadToEnd();
+            proc.WaitForExit();
             if (!String.IsNullOrEmpty(outputDt))
             {
                 // Replacing CRLF with Environment.NewLine makes the later split work on Windows,
