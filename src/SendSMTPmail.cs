@@ -39,7 +39,7 @@ namespace SendSMTPmail
             bool bHTML = false;
             string attachments = "";
             string logfile = "";
-            bool overwriteLogfile = false;
+            bool appendLogfile = false;
             bool bSSL = false;
             bool nochk = false;
             string user = "";
@@ -127,7 +127,7 @@ namespace SendSMTPmail
                         if (i < args.Length)
                         {
                             logfile = args[i];
-                            overwriteLogfile = true;
+                            appendLogfile = true;
                         }
                         i++;
                         break;
@@ -187,7 +187,7 @@ namespace SendSMTPmail
                 {
                     // The second argument is append mode, so -la appends to the log and -l
                     // overwrites it.
-                    logw = new StreamWriter(logfile, overwriteLogfile);
+                    logw = new StreamWriter(logfile, appendLogfile);
                 }
                 catch (Exception ex)
                 {
