@@ -335,7 +335,6 @@ namespace SendSMTPmail
                 {
                     TargetFrameworkAttribute framework = (TargetFrameworkAttribute)Attribute.GetCustomAttribute(assembly, typeof(TargetFrameworkAttribute));
                     fw = framework.FrameworkDisplayName;
-                    string fn = framework.FrameworkName;
                 }
                 catch { ; }
                 Console.WriteLine(" Built for " + fw);
