@@ -548,8 +548,7 @@ namespace SendSMTPmail
                     }
                 }
             }
-            // Reached only when the server list is empty without a send attempt, for example a
-            // host of empty text from a lookup line that ended right after "mail exchanger = ".
+            // Not reached: every pass either returns or leaves another server for the next one.
             return 999;
         }
 
@@ -612,8 +611,7 @@ namespace SendSMTPmail
             proc.WaitForExit();
             if (!String.IsNullOrEmpty(outputDt))
             {
-                // Replacing CRLF with Environment.NewLine makes the later split work on Windows,
-                // where both are the same sequence.
+                // CRLF becomes this system's line end, so the split below leaves no '\r' behind.
                 outputDt = outputDt.Replace("\r\n", Environment.NewLine); //replace newline characters for Windows
             }
             IList<MXServer> servers = new List<MXServer>();
